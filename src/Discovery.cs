@@ -78,7 +78,7 @@ namespace Onvif
         {
             Message message = Message.GetDiscoveryProbeMessage();
             byte[] messageBuffer = message.ToByteArray();
-            udpClient.Send(messageBuffer, messageBuffer.Length, BROADCAST_IP, BROADCAST_PORT);
+            udpClient.Send(messageBuffer, messageBuffer.Length, Environment.GetEnvironmentVariable("ONVIF_DISCOVERY_ADDRESS") ?? BROADCAST_IP, BROADCAST_PORT);
 
             Random rand = new Random();
             // Next(1, 6) returns 1 to 5, so the notice shows on about one probe in five.
