@@ -237,11 +237,11 @@ namespace Stubs
         /// </summary>
         private void Authenticate(XmlDocument doc, XmlNamespaceManager nsMgr)
         {
-            XmlNode usernameToken = doc.SelectSingleNode("/env:Envelope/env:Header/wsse:Security/wsse:UsernameToken", nsMgr);
-            XmlNode username = (usernameToken != null) ? usernameToken.SelectSingleNode("wsse:Username", nsMgr) : null;
-            XmlNode digest   = (usernameToken != null) ? usernameToken.SelectSingleNode("wsse:Password", nsMgr) : null;
-            XmlNode nonce    = (usernameToken != null) ? usernameToken.SelectSingleNode("wsse:Nonce", nsMgr) : null;
-            XmlNode created  = (usernameToken != null) ? usernameToken.SelectSingleNode("wsu:Created", nsMgr) : null;
+            const string TOKEN = "/env:Envelope/env:Header/wsse:Security/wsse:UsernameToken/";
+            XmlNode username = doc.SelectSingleNode(TOKEN + "wsse:Username", nsMgr);
+            XmlNode digest   = doc.SelectSingleNode(TOKEN + "wsse:Password", nsMgr);
+            XmlNode nonce    = doc.SelectSingleNode(TOKEN + "wsse:Nonce", nsMgr);
+            XmlNode created  = doc.SelectSingleNode(TOKEN + "wsu:Created", nsMgr);
 
             DateTime createdTime;
             bool accepted = username != null && digest != null && nonce != null && created != null &&
