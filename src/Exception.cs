@@ -23,8 +23,8 @@ namespace Onvif
 
 
         /// <summary>
-        /// Expects a Fault element to be present; without it, node is null and the loop throws
-        /// NullReferenceException. Callers check for it first.
+        /// Reads the Fault element; without one (an HTTP error with some other XML body) only
+        /// statusCode is set.
         /// </summary>
         internal void Load(string xmlResponse)
         {
@@ -35,6 +35,10 @@ namespace Onvif
             nsMgr.AddNamespace("SOAP-ENV", "http://www.w3.org/2003/05/soap-envelope");
 
             XmlNode node = doc.SelectSingleNode("//SOAP-ENV:Body/SOAP-ENV:Fault", nsMgr);            
+            if (node == null)
+            {
+                return;
+            }
             
             // The code field stays null when the fault has no Code child.
             foreach (XmlNode xmlNode in node.ChildNodes)

@@ -45,10 +45,8 @@ namespace Onvif
                 HttpWebResponse httpResponse = (HttpWebResponse) request.GetResponse();
                 Stream responseStream        = httpResponse.GetResponseStream();
 
-                // A successful body is decoded with the system ANSI code page, while the error
-                // path below uses the StreamReader default of UTF-8, so non-ASCII text may read
-                // differently on the two paths.
-                StreamReader sr = new StreamReader(responseStream, System.Text.Encoding.Default);
+                // A successful body is decoded as UTF-8, as the error path below is.
+                StreamReader sr = new StreamReader(responseStream, System.Text.Encoding.UTF8);
                 response = sr.ReadToEnd();
                 sr.Close();
 
