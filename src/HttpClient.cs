@@ -46,7 +46,7 @@ namespace Onvif
                 Stream responseStream        = httpResponse.GetResponseStream();
 
                 // A successful body is decoded as UTF-8, as the error path below is.
-                StreamReader sr = new StreamReader(responseStream, System.Text.Encoding.UTF8);
+                StreamReader sr = new StreamReader(responseStream, Encoding.UTF8);
                 response = sr.ReadToEnd();
                 sr.Close();
 
